@@ -1,0 +1,6 @@
+namespace CartPilot;
+
+/// <summary>
+/// The places the cart can be sent to.
+/// </summary>
+enum Destination { Player, Extraction, Truck, ExtractionOpen }
