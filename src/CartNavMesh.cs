@@ -354,6 +354,30 @@ internal static class CartNavMesh
         Tick();
     }
 
+    // true when the route's polyline passes within a live blocked area's radius, measured flat
+    internal static bool CrossesBlocked(List<Vector3> points)
+    {
+        foreach (var b in Blocked)
+        {
+            if (b.Expires < Time.time)
+            {
+                continue;
+            }
+            var center = PathPlanner.Flat(b.Pos);
+            for (var i = 1; i < points.Count; i++)
+            {
+                var a = PathPlanner.Flat(points[i - 1]);
+                var ab = PathPlanner.Flat(points[i]) - a;
+                var t = ab.sqrMagnitude > 0f ? Mathf.Clamp01(Vector3.Dot(center - a, ab) / ab.sqrMagnitude) : 0f;
+                if ((a + ab * t - center).magnitude < b.Radius)
+                {
+                    return true;
+                }
+            }
+        }
+        return false;
+    }
+
     internal static void Tick()
     {
         // Expired areas only take effect once a rebuild runs, so removing one asks for a rebuild
