@@ -143,12 +143,19 @@ namespace CartPilot.Example
             level.Player.AddComponent<PlayerController>();
             level.Cart = Cart(new Vector3(2f, 0f, 3f));
 
-            var generator = new GameObject("Level Generator");
-            level.Surface = generator.AddComponent<NavMeshSurface>();
-            generator.AddComponent<LevelGenerator>();
-            level.Surface.BuildNavMesh();
-            generator.GetComponent<LevelGenerator>().Generated = true;
+            level.Surface = Generate();
             return level;
+        }
+
+        /// <summary>What the game's level generator does last: bakes the level's NavMesh and marks the level generated.</summary>
+        public static NavMeshSurface Generate()
+        {
+            var generator = new GameObject("Level Generator");
+            var surface = generator.AddComponent<NavMeshSurface>();
+            generator.AddComponent<LevelGenerator>();
+            surface.BuildNavMesh();
+            generator.GetComponent<LevelGenerator>().Generated = true;
+            return surface;
         }
 
         /// <summary>The texts the HUD drew in the last frame.</summary>
