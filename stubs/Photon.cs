@@ -52,6 +52,9 @@ namespace Photon.Pun
 
     public class PhotonView : MonoBehaviour
     {
+        /// <summary>Every RPC sent, with the player it went to and the one who sent it.</summary>
+        public static readonly List<(string method, Player target, Player sender)> Sent = new();
+
         public int ViewID { get; set; }
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
@@ -69,6 +72,7 @@ namespace Photon.Pun
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)
         {
             var sender = PhotonNetwork.LocalPlayer;
+            Sent.Add((methodName, targetPlayer, sender));
             foreach (var behaviour in gameObject.GetComponents<MonoBehaviour>())
             {
                 var method = behaviour.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)

@@ -72,15 +72,15 @@ namespace UnityEngine
         /// <summary>The labels drawn in the last finished frame.</summary>
         public static List<GUILabel> Labels { get; private set; } = new();
 
-        /// <summary>How many textures the last finished frame drew.</summary>
-        public static int Textures { get; private set; }
+        /// <summary>Where the last finished frame drew textures, in order.</summary>
+        public static List<Rect> Textures { get; private set; } = new();
 
-        private static int textures;
+        private static List<Rect> textures = new();
 
         internal static void BeginFrame()
         {
             drawing = new List<GUILabel>();
-            textures = 0;
+            textures = new List<Rect>();
         }
 
         internal static void EndFrame()
@@ -93,7 +93,7 @@ namespace UnityEngine
             drawing.Add(new GUILabel { rect = position, text = text, color = color, fontSize = style.fontSize });
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect,
-            Color color, float borderWidth, float borderRadius) => textures++;
+            Color color, float borderWidth, float borderRadius) => textures.Add(position);
     }
 
     public class Shader : Object
