@@ -38,7 +38,6 @@ namespace UnityEngine.AI
         public float agentRadius { get; set; }
         public float agentHeight { get; set; }
         public float agentClimb { get; set; }
-        public float agentSlope { get; set; }
     }
 
     public struct NavMeshQueryFilter
@@ -75,14 +74,12 @@ namespace UnityEngine.AI
     public struct NavMeshDataInstance
     {
         internal int id;
-        public bool valid => id != 0 && NavMesh.Data.ContainsKey(id);
         public void Remove() => NavMesh.Data.Remove(id);
     }
 
     public struct NavMeshLinkInstance
     {
         internal int id;
-        public bool valid => id != 0 && NavMesh.Links.ContainsKey(id);
         public void Remove() => NavMesh.Links.Remove(id);
     }
 
@@ -90,7 +87,6 @@ namespace UnityEngine.AI
     {
         public Vector3[] corners { get; internal set; } = Array.Empty<Vector3>();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-        public void ClearCorners() => corners = Array.Empty<Vector3>();
     }
 
     public class NavMeshData : Object
@@ -130,7 +126,7 @@ namespace UnityEngine.AI
         internal static readonly Dictionary<int, NavMeshLinkData> Links = new();
         private static readonly Dictionary<int, NavMeshBuildSettings> Settings = new()
         {
-            [0] = new NavMeshBuildSettings { agentTypeID = 0, agentRadius = 0.5f, agentHeight = 2f, agentClimb = 0.4f, agentSlope = 45f },
+            [0] = new NavMeshBuildSettings { agentTypeID = 0, agentRadius = 0.5f, agentHeight = 2f, agentClimb = 0.4f },
         };
         private static int nextId = 1;
 

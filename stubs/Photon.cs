@@ -19,14 +19,12 @@ namespace Photon.Realtime
         public int ActorNumber { get; }
         public string NickName { get; set; }
         public bool IsLocal => Pun.PhotonNetwork.LocalPlayer == this;
-        public bool IsMasterClient => Pun.PhotonNetwork.MasterClient == this;
-        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 }
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { MasterClient }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class PunRPC : Attribute
@@ -57,16 +55,8 @@ namespace Photon.Pun
 
         public int ViewID { get; set; }
 
-        public void RPC(string methodName, RpcTarget target, params object[] parameters)
-        {
-            var targets = target switch
-            {
-                RpcTarget.MasterClient => new List<Player> { PhotonNetwork.MasterClient },
-                RpcTarget.Others => PhotonNetwork.PlayerList.Where(p => p != PhotonNetwork.LocalPlayer).ToList(),
-                _ => PhotonNetwork.PlayerList.ToList(),
-            };
-            foreach (var p in targets) RPC(methodName, p, parameters);
-        }
+        public void RPC(string methodName, RpcTarget target, params object[] parameters) =>
+            RPC(methodName, PhotonNetwork.MasterClient, parameters);
 
         /// <summary>Runs the method on this view as the target player, with the caller as the sender.</summary>
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout }
+    public enum EventType { Layout, Repaint }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleLeft, MiddleRight }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill }
 
     public class Event
     {
@@ -113,7 +113,6 @@ namespace UnityEngine
     {
         private Material own;
         private Material shared;
-        public bool enabled { get; set; } = true;
         public Material sharedMaterial { get => shared; set { shared = value; own = null; } }
 
         /// <summary>Reading gives this renderer its own copy, as in the engine.</summary>

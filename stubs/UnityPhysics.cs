@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-
     public class PhysicMaterial : Object
     {
     }
@@ -92,12 +90,7 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
 
-        public void AddForce(Vector3 f, ForceMode mode = ForceMode.Force)
-        {
-            if (mode == ForceMode.Force) force += f;
-            else if (mode == ForceMode.Acceleration) force += f * mass;
-            else velocity += mode == ForceMode.Impulse ? f / mass : f;
-        }
+        public void AddForce(Vector3 f) => force += f;
     }
 
     public struct RaycastHit

@@ -11,14 +11,6 @@ namespace CartPilot.Tests
 
         private static float Flat(Vector3 a, Vector3 b) => PathPlanner.Flat(a - b).magnitude;
 
-        // Runs frames until the condition holds or the time runs out.
-        private static bool Until(Func<bool> done, float seconds = 40f)
-        {
-            for (var end = Time.time + seconds; Time.time < end; Engine.Step())
-                if (done()) return true;
-            return false;
-        }
-
         private static ExtractionPoint AddExtraction(Vector3 at)
         {
             var g = new GameObject("Extraction Point");

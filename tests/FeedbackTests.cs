@@ -14,13 +14,6 @@ namespace CartPilot.Tests
     {
         public FeedbackTests(PluginFixture f) : base(f) { }
 
-        private static bool Until(Func<bool> done, float seconds = 40f)
-        {
-            for (var end = Time.time + seconds; Time.time < end; Engine.Step())
-                if (done()) return true;
-            return false;
-        }
-
         private static string Notice(Destination dest)
         {
             SemiFunc.LastBigMessage = null;

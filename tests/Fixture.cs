@@ -59,6 +59,14 @@ namespace CartPilot.Tests
 
         protected static void Seconds(float s) => Engine.Run(Mathf.CeilToInt(s / Time.fixedDeltaTime));
 
+        /// <summary>Runs frames until the condition holds or the time runs out.</summary>
+        protected static bool Until(Func<bool> done, float seconds = 40f)
+        {
+            for (var end = Time.time + seconds; Time.time < end; Engine.Step())
+                if (done()) return true;
+            return false;
+        }
+
         protected static bool Logged(string text) => Host.Log.Any(l => l.Contains(text));
 
         internal static CartPilotController Pilot(ExampleLevel level) => level.Cart.GetComponent<CartPilotController>();

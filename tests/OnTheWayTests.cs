@@ -11,13 +11,6 @@ namespace CartPilot.Tests
     {
         public OnTheWayTests(PluginFixture f) : base(f) { }
 
-        private static bool Until(Func<bool> done, float seconds = 40f)
-        {
-            for (var end = Time.time + seconds; Time.time < end; Engine.Step())
-                if (done()) return true;
-            return false;
-        }
-
         private static GameObject Enemy(Vector3 at)
         {
             var g = Host.Player("Enemy", at);
