@@ -49,6 +49,7 @@ namespace CartPilot.Tests
             Assert.True(Until(() => level.Extraction.currentState == ExtractionPoint.State.Active));
             Assert.True(Flat(level.Cart.transform.position, new Vector3(18f, 0f, 5f)) < 1.2f);
             Assert.True(level.Door.broken);
+            Assert.True(Logged("Cart 'Cart Big': smashing door 'Door'."));
             Assert.True(Until(() => Host.Hud == "Arrived"));
             Assert.True(Flat(level.Cart.transform.position, level.Extraction.transform.position) < 0.8f);
         }

@@ -152,8 +152,8 @@ namespace CartPilot.Tests
         [Fact]
         public void DiagnosticsFileGetsOneLinePerEvent()
         {
-            var level = NewLevel();
             var before = File.ReadAllLines(DiagLog.FilePath).Length;
+            var level = NewLevel();
             Press(Destination.Truck);
             Seconds(6f);
             level.Truck.transform.position = new Vector3(40f, 0f, 4f);
@@ -162,7 +162,7 @@ namespace CartPilot.Tests
             var lines = File.ReadAllLines(DiagLog.FilePath).Skip(before).Select(l => l.Split('\t')).ToList();
             Assert.All(lines, l => Assert.Equal(5, l.Length));
             Assert.All(lines, l => Assert.Equal("level=Example#0", l[2]));
-            foreach (var evt in new[] { "command", "state", "plan", "plantime", "tick", "FAIL", "log", "warning" })
+            foreach (var evt in new[] { "spawn", "command", "state", "plan", "plantime", "tick", "FAIL", "log", "warning" })
                 Assert.Contains(lines, l => l[3] == evt);
             Assert.Contains(lines, l => l[3] == "tick" && l[4].Contains("state=Driving dest=Truck"));
             Assert.Contains(lines, l => l[3] == "log" && l[4] == "Cart 'Cart Big' arrived.");

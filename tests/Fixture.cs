@@ -17,6 +17,9 @@ namespace CartPilot.Tests
     /// </summary>
     public sealed class PluginFixture
     {
+        /// <summary>What the plug-in logged while it loaded.</summary>
+        public static string[] LoadLog;
+
         public PluginFixture()
         {
             var dir = Path.Combine(BepInEx.Paths.ConfigPath);
@@ -24,6 +27,7 @@ namespace CartPilot.Tests
             File.WriteAllText(Path.Combine(dir, Plugin.Guid + ".cfg"),
                 "[Keys]\nComeToPlayer = J\n\n[Driving]\n# a comment\nLookahead = 1.7\n");
             Host.LoadPlugin();
+            LoadLog = Host.Log.ToArray();
         }
     }
 

@@ -15,18 +15,11 @@ namespace CartPilot.Tests
         [Fact]
         public void LoadingLogsOpensTheDiagnosticsFileAndPatchesTheGame()
         {
-            Assert.NotNull(Plugin.Log);
+            Assert.Contains("[Info   :Cart Pilot] Cart Pilot 0.1.9 loaded.", PluginFixture.LoadLog);
             Assert.StartsWith(Path.Combine(BepInEx.Paths.BepInExRootPath, "CartPilotLogs"), DiagLog.FilePath);
             Assert.Contains("\tsession\tCart Pilot 0.1.9 started", File.ReadAllText(DiagLog.FilePath));
             foreach (var (type, method) in new[] { (typeof(PhysGrabCart), "Start"), (typeof(PlayerController), "Update"), (typeof(ItemGun), "Misfire") })
                 Assert.Contains(Plugin.Guid, Harmony.GetPatchInfo(AccessTools.Method(type, method)).Owners);
-        }
-
-        [Fact]
-        public void LoadingLogsLoaded()
-        {
-            // The load line went out before this test's log was cleared; the diagnostics file mirrors it.
-            Assert.Contains("\tlog\tCart Pilot 0.1.9 loaded.", File.ReadAllText(DiagLog.FilePath));
         }
 
         [Fact]
