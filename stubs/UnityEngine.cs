@@ -65,10 +65,10 @@ namespace UnityEngine
             activeSelfValue = value;
             if (wasActive == activeInHierarchy) return;
             foreach (var b in before)
+            {
+                if (value) Engine.Awaken(b);
                 if (b.enabled) Engine.Send(b, value ? "OnEnable" : "OnDisable");
-            if (value)
-                foreach (var b in before)
-                    Engine.Awaken(b);
+            }
         }
 
         private List<Behaviour> Behaviours() => GetComponentsInChildren<Behaviour>(true).ToList();
