@@ -19,17 +19,7 @@ namespace UnityEngine.AI
         public int area { get; set; }
 
         /// <summary>The source's world box.</summary>
-        internal Bounds Box
-        {
-            get
-            {
-                var m = transform;
-                var b = new Bounds(m.MultiplyPoint3x4(size * -0.5f), Vector3.zero);
-                for (var i = 1; i < 8; i++)
-                    b.Encapsulate(m.MultiplyPoint3x4(Vector3.Scale(size, new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f))));
-                return b;
-            }
-        }
+        internal Bounds Box => Bounds.Around(new Bounds(Vector3.zero, size), transform.MultiplyPoint3x4);
     }
 
     public struct NavMeshBuildSettings

@@ -235,6 +235,15 @@ namespace UnityEngine
             min.x <= b.max.x && max.x >= b.min.x && min.y <= b.max.y && max.y >= b.min.y && min.z <= b.max.z && max.z >= b.min.z;
 
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
+
+        /// <summary>The box around a box's eight corners once each is mapped, e.g. into world space.</summary>
+        internal static Bounds Around(Bounds box, Func<Vector3, Vector3> map)
+        {
+            var b = new Bounds(map(box.min), Vector3.zero);
+            for (var i = 1; i < 8; i++)
+                b.Encapsulate(map(box.min + Vector3.Scale(new Vector3(i & 1, (i >> 1) & 1, (i >> 2) & 1), box.size)));
+            return b;
+        }
     }
 
     public static class Mathf

@@ -27,17 +27,7 @@ namespace UnityEngine
         internal abstract Bounds LocalBounds { get; }
 
         /// <summary>Every collider is the world-space box around its shape.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                var local = LocalBounds;
-                var b = new Bounds(transform.TransformPoint(local.min), Vector3.zero);
-                for (var i = 1; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(local.min + Vector3.Scale(new Vector3(i & 1, (i >> 1) & 1, (i >> 2) & 1), local.size)));
-                return b;
-            }
-        }
+        public Bounds bounds => Bounds.Around(LocalBounds, transform.TransformPoint);
 
         internal bool Live => !destroyed && enabled && gameObject.activeInHierarchy;
     }
@@ -213,13 +203,8 @@ namespace UnityEngine
         }
 
         // The world box around an oriented box.
-        private static Vector3 Extents(Vector3 half, Quaternion orientation)
-        {
-            var b = new Bounds(Vector3.zero, Vector3.zero);
-            for (var i = 0; i < 8; i++)
-                b.Encapsulate(orientation * Vector3.Scale(half, new Vector3((i & 1) * 2 - 1, ((i >> 1) & 1) * 2 - 1, ((i >> 2) & 1) * 2 - 1)));
-            return b.extents;
-        }
+        private static Vector3 Extents(Vector3 half, Quaternion orientation) =>
+            Bounds.Around(new Bounds(Vector3.zero, half * 2f), p => orientation * p).extents;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity,
             int layerMask = -1, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using CartPilot.Example;
-using Unity.AI.Navigation;
 using UnityEngine;
 using Xunit;
 
