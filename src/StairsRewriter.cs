@@ -110,10 +110,10 @@ namespace CartPilot
 
             // Centre the corridor between the NavMesh edges either side.
             Vector3 side = Vector3.Cross(Vector3.up, travel);
-            // A miss counts as zero, so with one edge found at 2 and the other missed the centre
-            // moves 1 toward the found side.
-            float left = NavMesh.Raycast(mid, mid - side * 6f, out var hl, f) ? hl.distance : 0f;
-            float right = NavMesh.Raycast(mid, mid + side * 6f, out var hr, f) ? hr.distance : 0f;
+            // A miss counts as the full 6, so with one edge found at 2 and the other missed the
+            // centre moves 2 away from the found side.
+            float left = NavMesh.Raycast(mid, mid - side * 6f, out var hl, f) ? hl.distance : 6f;
+            float right = NavMesh.Raycast(mid, mid + side * 6f, out var hr, f) ? hr.distance : 6f;
             Vector3 center = mid + side * ((right - left) * 0.5f);
 
             // Along is a signed distance from the corridor centre along travel, so the foot is

@@ -179,6 +179,23 @@ namespace CartPilot.Tests
         }
 
         [Fact]
+        public void StairsWiderThanTheProbeAreCentredAwayFromTheNearWall()
+        {
+            // Steps 12 m wide along a wall: the far edge lies beyond the side probe's reach.
+            Host.Box("Floor", new Vector3(0f, -0.5f, 0f), new Vector3(12f, 0f, 6f));
+            Host.Box("Landing", new Vector3(0f, 0f, 7.5f), new Vector3(12f, 1.2f, 12f));
+            for (var i = 1; i <= 5; i++)
+                Host.Box("Step", new Vector3(0f, 0f, 7.5f - 0.3f * i), new Vector3(12f, 1.2f - 0.2f * i, 7.8f - 0.3f * i));
+            Wall(-0.2f, 0f, 0f, 12f);
+            Host.Generate();
+            Bake();
+            var r = Plan(new Vector3(2f, 0f, 2f), new Vector3(2f, 1.2f, 10.5f));
+            Assert.False(r.Partial);
+            Assert.Contains(r.Path, w => w.Stairs && w.Pos.y > 0.3f && w.Pos.y < 0.9f);
+            Assert.DoesNotContain(r.Path, w => w.Stairs && w.Pos.x < 2f);
+        }
+
+        [Fact]
         public void DoorsAndTightSpotsAreFlagged()
         {
             Room(() =>
