@@ -56,6 +56,7 @@ namespace CartPilot
 			// Old markers are always removed, even when drawing is off.
 			foreach (GameObject old in markers)
 			{
+				UnityEngine.Object.Destroy(old.GetComponent<Renderer>().material);
 				UnityEngine.Object.Destroy(old);
 			}
 
@@ -96,6 +97,7 @@ namespace CartPilot
 			lookahead.SetActive(false);
 			foreach (GameObject marker in markers)
 			{
+				UnityEngine.Object.Destroy(marker.GetComponent<Renderer>().material);
 				UnityEngine.Object.Destroy(marker);
 			}
 
@@ -117,7 +119,7 @@ namespace CartPilot
 			Renderer renderer = g.GetComponent<Renderer>();
 			renderer.material = mat;
 			// Reading renderer.material makes a per-marker copy, so each color stays separate from
-			// the shared material.
+			// the shared material; the copy is destroyed with its marker.
 			renderer.material.color = c;
 			return g;
 		}
