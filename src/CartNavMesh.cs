@@ -94,6 +94,7 @@ internal static class CartNavMesh
             bakedFromGameData = surface.navMeshData;
             bakedRadius = radius;
             bakedExtra = extra;
+            linksResolved = false;     // link ends are sampled at each layer's radius
             Comfortable.Radius = radius + extra;    // the preferred sits a little further off the walls
             Tight.Radius = radius;
             Squeeze.Radius = Mathf.Max(0.25f, radius * 0.5f);
@@ -293,8 +294,8 @@ internal static class CartNavMesh
     // one link per layer and gap, unless that layer already joins both sides with a short path
     private static void ResolveLinks()
     {
-        // Set before the work, so FindGaps resetting it is the only thing that makes the next
-        // scope resolve again.
+        // Set before the work, so only a rebake or FindGaps resetting it makes the next scope
+        // resolve again.
         linksResolved = true;
         LinkData.Clear();
         foreach (var l in Layers)
