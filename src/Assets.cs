@@ -1,14 +1,8 @@
-using System;
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.InputSystem;
-using Debug = UnityEngine.Debug;
 
 namespace CartPilot
 {

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
