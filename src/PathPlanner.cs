@@ -38,8 +38,8 @@ namespace CartPilot
             string usedMesh = null;
             float bestShort = float.MaxValue;
             // Complete routes found on each mesh, chosen between below.
-            var pinched = new List<(List<Vector3>, NavMeshQueryFilter, string, float)>();
-            (List<Vector3>, NavMeshQueryFilter, string, float) rough = default;
+            var complete = new List<(List<Vector3> corners, NavMeshQueryFilter filter, string mesh, float length)>();
+            (List<Vector3> corners, NavMeshQueryFilter filter, string mesh, float length) lastResort = default;
 
             // Meshes from the roomiest to the game's own, which is only the last resort.
             foreach (var (filter, meshName) in new (NavMeshQueryFilter, string)[]
@@ -49,13 +49,13 @@ namespace CartPilot
             })
             {
                 // A mesh is skipped unless both the start and the goal snap onto it.
-                if (!Sample(from, filter, out var fric) || !Sample(to, filter, out var toc)) continue;
-                if (!NavMesh.CalculatePath(fric, toc, filter, NavPath)) continue;
+                if (!Sample(from, filter, out var fromOnMesh) || !Sample(to, filter, out var toOnMesh)) continue;
+                if (!NavMesh.CalculatePath(fromOnMesh, toOnMesh, filter, NavPath)) continue;
                 // A route needs at least two corners to form a segment.
                 if (NavPath.status == NavMeshPathStatus.PathInvalid || NavPath.corners.Length < 2) continue;
                 // This may replace NavPath with a complete route from a shifted start, so the
                 // status is checked again below.
-                if (NavPath.status == NavMeshPathStatus.PathPartial) TryStartsAround(from, toc, filter);
+                if (NavPath.status == NavMeshPathStatus.PathPartial) TryStartsAround(from, toOnMesh, filter);
 
                 if (NavPath.status == NavMeshPathStatus.PathComplete)
                 {
@@ -65,10 +65,10 @@ namespace CartPilot
                     if (meshName == "game" && CartNavMesh.CrossesBlocked(pts))
                     {
                         Verbose("Game mesh route goes through a blocked area, kept as last resort.");
-                        rough = (pts, filter, meshName, Length(pts));
+                        lastResort = (pts, filter, meshName, Length(pts));
                         continue;
                     }
-                    pinched.Add((pts, filter, meshName, Length(pts)));
+                    complete.Add((pts, filter, meshName, Length(pts)));
                     continue;
                 }
 
@@ -77,7 +77,7 @@ namespace CartPilot
                 float shortBy = (to - NavPath.corners[NavPath.corners.Length - 1]).magnitude;
                 // Partial routes only count while no complete route exists, and any complete route
                 // found later overrides them.
-                if (pinched.Count == 0 && shortBy < bestShort)
+                if (complete.Count == 0 && shortBy < bestShort)
                 {
                     bestShort = shortBy;
                     corners = new List<Vector3>(NavPath.corners);
@@ -89,21 +89,21 @@ namespace CartPilot
 
             // The blocked game-mesh route is used only when no other mesh produced a complete
             // route.
-            if (pinched.Count == 0 && rough.Item1 != null)
-                pinched.Add(rough);
-            if (pinched.Count > 0)
+            if (complete.Count == 0 && lastResort.corners != null)
+                complete.Add(lastResort);
+            if (complete.Count > 0)
             {
                 // Among complete routes take the roomiest mesh's one unless it is much longer
                 // than the shortest.
                 float shortest = float.MaxValue;
-                foreach (var p in pinched) shortest = Mathf.Min(shortest, p.Item4);
+                foreach (var p in complete) shortest = Mathf.Min(shortest, p.length);
                 // Find returns the first match in mesh order, so the roomiest qualifying mesh
                 // wins. If the shortest is 20 m, routes up to 29 m qualify. The shortest always
                 // qualifies, so best is never empty.
-                var best = pinched.Find(t => t.Item4 <= shortest * 1.25f + 4f);
-                corners = best.Item1;
-                usedFilter = best.Item2;
-                usedMesh = best.Item3;
+                var best = complete.Find(t => t.length <= shortest * 1.25f + 4f);
+                corners = best.corners;
+                usedFilter = best.filter;
+                usedMesh = best.mesh;
                 result.Partial = false;
                 bestShort = 0f;
             }
@@ -139,7 +139,7 @@ namespace CartPilot
 
             // The true start is prepended when the first waypoint is more than 0.3 m away from it
             // in plan view.
-            if (Flat(path[0].Pos - from).magnitude > 0.3f)
+            if (Flat(path[0].Pos - from).magnitude > StepClearance)
                 path.Insert(0, new Waypoint(from));
             result.Path = path;
             return result;
@@ -299,10 +299,10 @@ namespace CartPilot
             // Path.Count is read on every pass because TryStraighten inserts waypoints.
             for (int i = 0; i < path.Count - 1; i++)
             {
-                bool stairE = path[i].Stairs || path[i + 1].Stairs;
+                bool stairs = path[i].Stairs || path[i + 1].Stairs;
                 // Stair segments use a higher step clearance and a narrower box.
-                float clear = stairE ? StairsStepClearance : StepClearance;
-                float scale = stairE ? 0.8f : 0.9f;
+                float clear = stairs ? StairsStepClearance : StepClearance;
+                float scale = stairs ? 0.8f : 0.9f;
                 if (SegmentClear(path[i].Pos, path[i + 1].Pos, shape, clear, scale)) continue;
                 // The cart's first point is where the cart sits, which by definition offers
                 // clearance for its box.
@@ -310,17 +310,17 @@ namespace CartPilot
                 // The far end is nudged first, then the near end.
                 if (TryNudge(path, i + 1, shape, f, clear, scale)) continue;
                 if (TryNudge(path, i, shape, f, clear, scale)) continue;
-                // If nothing is hit, cm stays default and its zero point makes TryStraighten give
+                // If nothing is hit, hit stays default and its zero point makes TryStraighten give
                 // up.
-                SegmentHit(path[i].Pos, path[i + 1].Pos, shape, out var cm, clear, scale);
-                if (TryStraighten(path, i, cm.point, shape, f, clear, scale, out float gm)) continue;
+                SegmentHit(path[i].Pos, path[i + 1].Pos, shape, out var hit, clear, scale);
+                if (TryStraighten(path, i, hit.point, shape, f, clear, scale, out float gap)) continue;
                 // This is set only when a gap was measured and it is narrower than the scaled cart
                 // width.
-                tooNarrow = gm > 0f && gm < 2f * shape.HalfWidth * scale;
+                tooNarrow = gap > 0f && gap < 2f * shape.HalfWidth * scale;
                 failAt = (path[i].Pos + path[i + 1].Pos) * 0.5f;
                 Plugin.Log.LogWarning($"Route rejected: segment {i} ({path[i].Pos} -> {path[i + 1].Pos}) hits " +
-                    $"'{(cm.collider ? cm.collider.name : "?")}' at {cm.point}" +
-                    (gm > 0f ? $", gap {gm:F2}m for a {2f * shape.HalfWidth:F2}m cart." : "."));
+                    $"'{(hit.collider ? hit.collider.name : "?")}' at {hit.point}" +
+                    (gap > 0f ? $", gap {gap:F2}m for a {2f * shape.HalfWidth:F2}m cart." : "."));
                 return false;
             }
             return true;
@@ -437,7 +437,7 @@ namespace CartPilot
             Vector3 side = Vector3.Cross(Vector3.up, dir);
             foreach (float dist in NudgeOffsets)
             {
-                if (!NavMesh.SamplePosition(path[idx].Pos + side * dist, out var hit, 0.3f, f)) continue;
+                if (!NavMesh.SamplePosition(path[idx].Pos + side * dist, out var hit, StepClearance, f)) continue;
                 var moved = hit.position;
                 // The moved point must keep mesh line of sight to both neighbours.
                 if (NavMesh.Raycast(prev, moved, out _, f) || NavMesh.Raycast(moved, next, out _, f)) continue;
