@@ -32,8 +32,8 @@ namespace CartPilot
         {
             var runs = new List<(int, int)>();
             int open = -1;
-            int lastWet = -1;
-            var open2 = Vector3.zero; // direction of the open run
+            int lastSteep = -1;
+            var openDir = Vector3.zero; // direction of the open run
             // Each window compares vertex i with vertex i + SlopeWindow, so the loop stops while
             // that vertex still exists; a path of SlopeWindow + 1 or fewer vertices yields no
             // runs.
@@ -53,28 +53,28 @@ namespace CartPilot
                     if (open < 0)
                     {
                         open = i;
-                        open2 = dir;
+                        openDir = dir;
                     }
-                    else if (Vector3.Angle(dir, open2) > 35f)
+                    else if (Vector3.Angle(dir, openDir) > 35f)
                     {
                         AddRun(path, runs, open, i);
                         // The new run starts one vertex later, so consecutive runs never share
                         // their boundary vertex.
                         open = i + 1;
-                        open2 = dir;
+                        openDir = dir;
                     }
                     // The run's end is the far vertex of the last steep window, not the window's
                     // start.
-                    lastWet = i + SlopeWindow;
+                    lastSteep = i + SlopeWindow;
                 }
-                else if (open >= 0 && i > lastWet + 1)
+                else if (open >= 0 && i > lastSteep + 1)
                 {
-                    AddRun(path, runs, open, lastWet);
+                    AddRun(path, runs, open, lastSteep);
                     open = -1;
                 }
             }
             // A run still open at the end of the path is closed at its last steep vertex.
-            if (open >= 0) AddRun(path, runs, open, lastWet);
+            if (open >= 0) AddRun(path, runs, open, lastSteep);
             return runs;
         }
 
@@ -167,13 +167,13 @@ namespace CartPilot
             // sized to the cart.
             align = shape.HalfLength + 0.8f;
             exit = shape.HalfLength + 0.5f;
-            var toward = new List<(float along, float y, float dir, bool floor, Vector3 src)>();
-            // The dir field holds the landing's signed offset: negative below the foot, positive
+            var points = new List<(float along, float y, float offset, bool floor, Vector3 src)>();
+            // The offset field holds the landing's signed offset: negative below the foot, positive
             // past the top, zero for path vertices.
-            toward.Add((footAlong - align, foot.y, -align, true, default));
+            points.Add((footAlong - align, foot.y, -align, true, default));
             for (int i = s; i <= e; i++)
-                toward.Add((Along(path[i].Pos), path[i].Pos.y, 0f, false, path[i].Pos));
-            toward.Add((topAlong + exit, top.y, exit, true, default));
+                points.Add((Along(path[i].Pos), path[i].Pos.y, 0f, false, path[i].Pos));
+            points.Add((topAlong + exit, top.y, exit, true, default));
             yMin = Mathf.Min(foot.y, top.y) - 0.3f;
             yMax = Mathf.Max(foot.y, top.y) + 0.3f;
 
@@ -191,7 +191,7 @@ namespace CartPilot
                 ? Along(path[path.Count - 1].Pos) : float.MaxValue;
 
             var added = new List<Waypoint>();
-            foreach (var (along, y, dir, floor, src) in toward)
+            foreach (var (along, y, offset, floor, src) in points)
             {
                 if (along < floorMin - 0.1f || along > floorMax + 0.1f) continue;
                 if (!floor)
@@ -200,29 +200,29 @@ namespace CartPilot
                     // its own height and snapped onto the walkable mesh. Where
                     // no mesh lies close to that height it keeps its original
                     // position.
-                    Vector3 al = Snap(Line(along, y), f, out var between)
-                              && Mathf.Abs(between.y - y) < 0.5f
-                        ? between : src;
-                    added.Add(new Waypoint(al) { Stairs = true });
+                    Vector3 onLine = Snap(Line(along, y), f, out var snapped)
+                              && Mathf.Abs(snapped.y - y) < 0.5f
+                        ? snapped : src;
+                    added.Add(new Waypoint(onLine) { Stairs = true });
                     continue;
                 }
                 // A landing: tried at full distance beyond the stair's end,
                 // then closer, until it lies on the mesh and the segment
                 // between it and the stair's end is clear.
-                float a = along - dir;
-                Vector3 towardM = Line(a, y);
+                float a = along - offset;
+                Vector3 stairEnd = Line(a, y);
                 foreach (float back in new[] { 1f, 0.6f, 0.3f })
                 {
-                    Vector3 farPt = Line(a + dir * back, y);
+                    Vector3 farPt = Line(a + offset * back, y);
                     if (!Snap(farPt, f, out var at)) continue;
                     // A snap that slides more than 0.3 sideways has found a different floor, not
                     // this landing.
                     if (PathPlanner.Flat(at - farPt).magnitude > 0.3f) continue;
                     // The segment is always checked in travel order: from the landing up to the
                     // foot, or from the top out to the landing.
-                    bool clear = dir < 0f
-                        ? PathPlanner.SegmentClear(at, towardM, shape, 0.3f, 0.9f)
-                        : PathPlanner.SegmentClear(towardM, at, shape, 0.3f, 0.9f);
+                    bool clear = offset < 0f
+                        ? PathPlanner.SegmentClear(at, stairEnd, shape, 0.3f, 0.9f)
+                        : PathPlanner.SegmentClear(stairEnd, at, shape, 0.3f, 0.9f);
                     if (!clear) continue;
                     added.Add(new Waypoint(at) { Stairs = true });
                     break;
