@@ -28,7 +28,7 @@ namespace CartPilot
 				// the same second appends to the same file.
 				FilePath = Path.Combine(dir, $"session_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.log");
 				writer = new StreamWriter(FilePath, true, Encoding.UTF8) { AutoFlush = true };
-				Write("session", "Cart Pilot 0.1.9 started");
+				Write("session", $"{Plugin.Name} {Plugin.Version} started");
 				BepInEx.Logging.Logger.Listeners.Add(new Listener());
 			}
 			catch (Exception e)
