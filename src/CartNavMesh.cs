@@ -141,7 +141,7 @@ internal static class CartNavMesh
 
     private static readonly List<Gap> Gaps = new();
     private static float gapsMax = -1f;
-    private static readonly List<UnityEngine.AI.NavMeshLinkData> LinkData = new();
+    private static readonly List<NavMeshLinkData> LinkData = new();
     private static readonly List<NavMeshLinkInstance> LinkInstances = new();
     private static readonly NavMeshPath LinkCheck = new();
 
@@ -318,7 +318,7 @@ internal static class CartNavMesh
                 {
                     continue;
                 }
-                LinkData.Add(new UnityEngine.AI.NavMeshLinkData
+                LinkData.Add(new NavMeshLinkData
                 {
                     startPosition = from.position,
                     endPosition = to.position,
